@@ -1,0 +1,485 @@
+using Microsoft.Win32;
+using EVMEMEX.LED;
+using EVMEMEX.ModulyModbus.Konfigurator.Modules;
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.ComponentModel;
+using System.IO;
+using System.IO.Ports;
+using System.Linq;
+using System.Net;
+using System.Reflection;
+using System.Resources;
+using System.Windows.Forms;
+using System.Xml;
+using System.Xml.Linq;
+
+namespace EVMEMEX.ModulyModbus.Konfigurator
+{
+    public partial class Konfigurator : Form
+    {
+        private bool firstRecognition = true;
+
+        private ToolTip openToolTip = new ToolTip();
+        private ToolTip saveToolTip = new ToolTip();
+        private ToolTip uploadToolTip = new ToolTip();
+        private ToolTip downloadToolTip = new ToolTip();
+        private ToolTip onlineTooltip = new ToolTip();
+
+        private BackgroundWorker firmwareChecker = new BackgroundWorker();
+
+        private TaskbarNotifier taskbarNotifier1 = new TaskbarNotifier();
+
+        private Dictionary<String, Firmware> remoteFirmwares = new Dictionary<string, Firmware>();
+
+        public Konfigurator()
+        {
+            InitializeComponent();
+            USBStatus.Text = "";
+            DeviceType.Text = "";
+
+            currentDeviceCombo.SelectedIndex = 0;
+
+            if (!Directory.Exists(Application.UserAppDataPath + "/Firmware/"))
+            {
+                Directory.CreateDirectory(Application.UserAppDataPath + "/Firmware");
+            }
+            LoadLocalFirmwares();
+
+
+            firmwareChecker.DoWork += FirmwareChecker_DoWork;
+            firmwareChecker.WorkerSupportsCancellation = true;
+
+            softwareVersion.Text = Assembly.GetExecutingAssembly().GetName().Version.ToString();
+
+            //groupBoxes click
+            groupBox4.Click += (sender, args) =>
+            {
+                (sender as Control).Focus();
+            };
+            groupBox5.Click += (sender, args) =>
+            {
+                (sender as Control).Focus();
+            };
+
+            tabControl1.SelectedIndex = tabControl1.TabCount - 1;
+
+
+            //
+            // Modbus tab
+            //
+            baudrateCmb.SelectedIndex = 3;
+            parityCmb.SelectedIndex = 0;
+            dataBitsCmb.SelectedIndex = 1;
+            stopBitsCmb.SelectedIndex = 0;
+            modbusTypeCmb.SelectedIndex = 0;
+
+
+            //---------------------Modules creation
+
+            MOD8DI8DO.CreateComponentsInputs(groupBox1);
+            MOD8DI8DO.CreateComponentsOutputs(groupBox3);
+            MOD8DI8RO.CreateComponentsInputs(groupBox7);
+            MOD8DI8RO.CreateComponentsOutputs(groupBox8);
+            MOD16DI.CreateComponents(groupBox16DI);
+            MOD6RO.CreateComponentsOutputs(groupBox6RO);
+            MOD16DO.CreateComponentsOutputs(groupBox16DO);
+            MOD16RO.CreateComponentsOutputs(groupBox16RO);
+            MOD6TI.CreateComponents(groupBox6TI);
+            MOD8AI2DO.CreateComponents(groupBox8AI2DO);
+            MOD8AO.CreateComponents(groupBox8AO);
+            MOD8TO.CreateComponentsOutputs(groupBox8TO);
+            MOD4DI.CreateComponents(groupBox4DI);
+            MOD4DO.CreateComponentsOutputs(groupBox4DO);
+            MOD2I2O.CreateComponentsInputs(groupBox6);
+            MOD2I2O.CreateComponentsOutputs(groupBox2);
+            MOD1AI.CreateComponents(groupBox1AI);
+            MOD1AO.CreateComponentsInputs(groupBox1AOIn);
+            MOD1AO.CreateComponentsOutputs(groupBox1AOut);
+            MOD1TI1DO.CreateComponents(groupBox1TI1DO);
+            MODETH.CreateComponentsInputs(modEthInputGroup);
+            MODETH.CreateComponentsOutputs(modEthOutputGroup);
+
+
+            InitialTranslate();
+
+            module = new ModbusModule();
+            module.OnSpecifiedDeviceArrived += new EventHandler(Module_OnSpecifiedDeviceArrived);
+            module.OnSpecifiedDeviceRemoved += new EventHandler(Module_OnSpecifiedDeviceRemoved);
+            module.OnModbusModuleRecognizedType += new ModbusModuleRecognizedTypeEventHandler(Module_OnModbusModuleRecognizedType);
+            module.OnModbusModuleRead8DI8DO += new ModbusModuleRead8DI8DOEventHandler(Module_OnModbusModuleRead8DI8DO);
+            module.OnModbusModuleRead8DI8RO += new ModbusModuleRead8DI8ROEventHandler(module_OnModbusModuleRead8DI8RO);
+            module.OnModbusModuleRead16DI += new ModbusModuleRead16DIEventHandler(Module_OnModbusModuleRead16DI);
+            module.OnModbusModuleRead6RO += new ModbusModuleRead6ROEventHandler(module_OnModbusModuleRead6RO);
+            module.OnModbusModuleRead16DO += new ModbusModuleRead16DOEventHandler(Module_OnModbusModuleRead16DO);
+            module.OnModbusModuleRead16RO += new ModbusModuleRead16ROEventHandler(module_OnModbusModuleRead16RO);
+            module.OnModbusModuleRead6TI += new ModbusModuleRead6TIEventHandler(module_OnModbusModuleRead6TI);
+            module.OnModbusModuleRead8AI2DO += new ModbusModuleRead8AI2DOEventHandler(Module_OnModbusModuleRead8AI2DO);
+            module.OnModbusModuleRead8AO += new ModbusModuleRead8AOEventHandler(module_OnModbusModuleRead8AO);
+            module.OnModbusModuleRead8TO += new ModbusModuleRead8TOEventHandler(Module_OnModbusModuleRead8TO);
+            module.OnModbusModuleRead4DI += new ModbusModuleRead4DIEventHandler(Module_OnModbusModuleRead4DI);
+            module.OnModbusModuleRead4DO += new ModbusModuleRead4DOEventHandler(Module_OnModbusModuleRead4DO);
+            module.OnModbusModuleRead2I2O += new ModbusModuleRead2I2OEventHandler(Module_OnModbusModuleRead2I2O);
+            module.OnModbusModuleRead1AI += new ModbusModuleRead1AIEventHandler(Module_OnModbusModuleRead1AI);
+            module.OnModbusModuleRead1AO += new ModbusModuleRead1AOEventHandler(module_OnModbusModuleRead1AO);
+            module.OnModbusModuleRead1TI1DO += new ModbusModuleRead1TI1DOEventHandler(Module_OnModbusModuleRead1TI1DO);
+            module.OnModbusModuleReadETH += new ModbusModuleReadETHEventHandler(Module_OnModbusModuleReadETH);
+            this.CenterToScreen();
+            module.backgroundReader.ProgressChanged += new ProgressChangedEventHandler(Update_ProgressChanged);
+
+            module.k = this;
+
+            module.CheckDevicePresent();
+
+            SoftwareChecker checker = new SoftwareChecker();
+        }
+
+        private void ComboBox1_SelectedIndexChanged(object sender, EventArgs e)
+        {
+            var resourceNames = Assembly.GetExecutingAssembly().GetManifestResourceNames();
+
+            switch (LangComboBox.SelectedIndex)
+            {
+                case 0:
+                    language = LanguageType.Polski;
+                    rm = new ResourceManager("EVMEMEX.ModulyModbus.Konfigurator.Resources.Lang.polish", Assembly.GetExecutingAssembly());
+                    break;
+                case 1:
+                    language = LanguageType.English;
+                    rm = new ResourceManager("EVMEMEX.ModulyModbus.Konfigurator.Resources.Lang.english", Assembly.GetExecutingAssembly());
+                    break;
+                case 2:
+                    language = LanguageType.Deutsch;
+                    rm = new ResourceManager("EVMEMEX.ModulyModbus.Konfigurator.Resources.Lang.german", Assembly.GetExecutingAssembly());
+                    break;
+                case 3:
+                    language = LanguageType.Русский;
+                    rm = new ResourceManager("EVMEMEX.ModulyModbus.Konfigurator.Resources.Lang.russian", Assembly.GetExecutingAssembly());
+                    break;
+                case 4:
+                    language = LanguageType.Český;
+                    rm = new ResourceManager("EVMEMEX.ModulyModbus.Konfigurator.Resources.Lang.czech", Assembly.GetExecutingAssembly());
+                    break;
+            }
+            Registry.CurrentUser.OpenSubKey("Software", true).CreateSubKey("EVMEMEX").CreateSubKey("Konfigurator Modbus").SetValue("Language", language.ToString());
+
+            ChangeLanguage();
+        }
+
+        void ShowUSBStatus()
+        {
+            switch (USBStatusValue)
+            {
+                case USBStatusType.NotFound:
+                    USBStatus.Text = _("DEVICE_NOT_FOUND");
+                    break;
+                case USBStatusType.Connected:
+                    USBStatus.Text = _("DEVICE_CONNECTED");
+                    break;
+            }
+        }
+
+        public static string _(string key)
+        {
+            var result = rm.GetString(key);
+            return result ?? key;
+        }
+
+        void Module_OnModbusModuleRead4DI(object sender, MOD4DIData args)
+        {
+            for (int i = 0; i < 0x04; i++)
+            {
+                groupBox4DI.Controls.Find("MOD4DIcbDI" + string.Format("{0:X}", i), true)[0].Invoke((Action)(() =>
+                {
+                    (groupBox4DI.Controls.Find("MOD4DIcbDI" + string.Format("{0:X}", i), true)[0] as LED.LED).Active = Convert.ToBoolean(args.Inputs & (1 << i));
+                }));
+            }
+
+            for (int i = 0; i < 0x04; i++)
+            {
+                groupBox4DI.Controls["tlpi"].Controls["MOD4DIif" + string.Format("{0:X}", i)].Invoke((Action)(() =>
+                {
+                    if (args.InputsFilterState == ReadState.Success)
+                    {
+                        (groupBox4DI.Controls["tlpi"].Controls["MOD4DIif" + string.Format("{0:X}", i)] as CheckBox).Checked = Convert.ToBoolean(args.InputsFilter & (1 << i));
+                    }
+                }));
+            }
+
+
+
+
+            for (int i = 0; i < 0x04; i++)
+            {
+                groupBox4DI.Controls["tlp"].Controls["MOD4DIcnt" + string.Format("{0:X}", i)].Invoke((Action)(() =>
+                {
+                    if (args.CounterState[i] == ReadState.Success)
+                    {
+                        groupBox4DI.Controls["tlp"].Controls["MOD4DIcnt" + string.Format("{0:X}", i)].Text = args.Counter[i].ToString();
+                    }
+                }));
+            }
+
+            for (int i = 0; i < 0x04; i++)
+            {
+                groupBox4DI.Controls["tlp"].Controls["MOD4DIccnt" + string.Format("{0:X}", i)].Invoke((Action)(() =>
+                {
+                    if (args.CCounterState[i] == ReadState.Success)
+                    {
+                        groupBox4DI.Controls["tlp"].Controls["MOD4DIccnt" + string.Format("{0:X}", i)].Text = args.CCounter[i].ToString();
+                    }
+                }));
+            }
+
+            for (int i = 0; i < 0x04; i++)
+            {
+                groupBox4DI.Controls["tlp"].Controls["MOD4DIcc" + string.Format("{0:X}", i)].Invoke((Action)(() =>
+                {
+                    if (args.CaptureState == ReadState.Success)
+                    {
+                        (groupBox4DI.Controls["tlp"].Controls["MOD4DIcc" + string.Format("{0:X}", i)] as CheckBox).Checked = Convert.ToBoolean(args.Capture & (1 << i));
+                    }
+                }));
+            }
+
+            for (int i = 0; i < 0x04; i++)
+            {
+                groupBox4DI.Controls["tlp"].Controls["MOD4DIcs" + string.Format("{0:X}", i)].Invoke((Action)(() =>
+                {
+                    if (args.StatusState == ReadState.Success)
+                    {
+                        (groupBox4DI.Controls["tlp"].Controls["MOD4DIcs" + string.Format("{0:X}", i)] as CheckBox).Checked = Convert.ToBoolean(args.Status & (1 << i));
+                    }
+                }));
+            }
+
+
+            for (int i = 0; i < 0x04; i++)
+            {
+                if (args.CounterCfgState[i] == ReadState.Success)
+                {
+                    MOD4DI.Data.CounterCfg[i] = args.CounterCfg[i];
+                }
+            }
+        }
+
+        void FirmwareChecker_DoWork(object sender, DoWorkEventArgs e)
+        {
+            String updatedFirmwares = "";
+            LoadLocalFirmwares();
+            //download remote xml
+            updatedFirmwares = string.Empty;
+            remoteFirmwares.Clear();
+            XmlTextReader reader = new XmlTextReader(Branding.FirmwareXMLLocation);
+            ParseFirmwares(reader, remoteFirmwares);
+            reader.Close();
+            if (File.Exists(Application.UserAppDataPath + "./Firmware/firmwares.xml"))
+            {
+                reader = new XmlTextReader(Application.UserAppDataPath + "./Firmware/firmwares.xml");
+                ParseFirmwares(reader, localFirmwares);
+                reader.Close();
+                foreach (var fwr in remoteFirmwares)
+                {
+                    if (localFirmwares.ContainsKey(fwr.Key))
+                    {
+                        if (fwr.Value.fv > localFirmwares[fwr.Key].fv)
+                        {
+                            updatedFirmwares += _(fwr.Key) + ", ";
+                            Console.WriteLine("sciagam " + fwr.Key);
+                            WebClient client1 = new WebClient();
+                            client1.DownloadFile(fwr.Value.url, Application.UserAppDataPath + "./Firmware/" + Path.GetFileName(fwr.Value.url));
+                            XDocument doc = XDocument.Load(Application.UserAppDataPath + "./Firmware/firmwares.xml");
+                            IEnumerable<XElement> modules = from el in doc.Descendants("module") where (string)el.Element("type") == fwr.Value.type.ToString() select el;
+                            foreach (XElement el in modules)
+                            {
+                                el.SetElementValue("version", fwr.Value.fv);
+                                el.SetElementValue("url", "./Firmware/" + Path.GetFileName(fwr.Value.url));
+                            }
+                            doc.Save(Application.UserAppDataPath + "./Firmware/firmwares.xml");
+                        }
+                        else
+                        {
+                            Console.WriteLine(_(fwr.Key) + " aktualny");
+                            if (!File.Exists(Application.UserAppDataPath + localFirmwares[fwr.Key].url))
+                            {
+                                Console.WriteLine("Brakuje pliku, ściągam");
+                                var client = new WebClient();
+                                client.DownloadFile(fwr.Value.url, Application.UserAppDataPath + "./Firmware/" + Path.GetFileName(fwr.Value.url));
+                                updatedFirmwares += _(fwr.Key) + ", ";
+                            }
+                            else
+                            {
+                                var client = new WebClient();
+                                byte[] remoteData = client.DownloadData(fwr.Value.url);
+                                byte[] localData = File.ReadAllBytes(Application.UserAppDataPath + "./Firmware/" + Path.GetFileName(fwr.Value.url));
+                                if (ArraysEqual<byte>(remoteData, localData) == false)
+                                {
+                                    Console.WriteLine("Błędny plik, ściągam");
+                                    client.DownloadFile(fwr.Value.url, Application.UserAppDataPath + "./Firmware/" + Path.GetFileName(fwr.Value.url));
+                                    updatedFirmwares += _(fwr.Key) + ", ";
+                                }
+                            }
+                        }
+                    }
+                    else
+                    {
+                        Console.WriteLine("dodaje " + fwr.Key);
+                        WebClient client1 = new WebClient();
+                        client1.DownloadFile(fwr.Value.url, Application.UserAppDataPath + "./Firmware/" + Path.GetFileName(fwr.Value.url));
+                        updatedFirmwares += _(fwr.Key) + ", ";
+                        XDocument doc = XDocument.Load(Application.UserAppDataPath + "./Firmware/firmwares.xml");
+                        doc.Element("firmwares").Add(new XElement("module",
+                           new XElement("type", fwr.Value.type),
+                           new XElement("version", fwr.Value.fv),
+                           new XElement("url", "./Firmware/" + Path.GetFileName(fwr.Value.url))
+                       ));
+                        doc.Save(Application.UserAppDataPath + "./Firmware/firmwares.xml");
+                    }
+                }
+            }
+            else
+            {
+                XDocument filesDoc = new XDocument(new XDeclaration("1.0", "utf-8", null));
+                XElement firmwaresEl = new XElement("firmwares");
+                filesDoc.Add(firmwaresEl);
+                foreach (var fwr in remoteFirmwares)
+                {
+                    WebClient client1 = new WebClient();
+                    client1.DownloadFile(fwr.Value.url, Application.UserAppDataPath + "/Firmware/" + Path.GetFileName(fwr.Value.url));
+                    filesDoc.Element("firmwares").Add(new XElement("module",
+                     new XElement("type", fwr.Value.type),
+                     new XElement("version", fwr.Value.fv),
+                     new XElement("url", "./Firmware/" + Path.GetFileName(fwr.Value.url))
+                 ));
+                    updatedFirmwares += _(fwr.Key) + ", ";
+                }
+                filesDoc.Save(Application.UserAppDataPath + "/Firmware/firmwares.xml");
+                reader = new XmlTextReader(Application.UserAppDataPath + "/Firmware/firmwares.xml");
+                ParseFirmwares(reader, localFirmwares);
+                reader.Close();
+            }
+            if (updatedFirmwares.Length > 0)
+            {
+                taskbarNotifier1.Invoke(
+                              (Action)(() => { taskbarNotifier1.Show("update", _("NEW_FIRMWARE_AVAILABLE") + updatedFirmwares.Remove(updatedFirmwares.Length - 2) + ".", 1000, 2000, 1000); }));
+            }
+            else
+            {
+                taskbarNotifier1.Invoke(
+                              (Action)(() => { taskbarNotifier1.Show("update", _("NO_NEW_FIRMWARE"), 1000, 2000, 1000); }));
+            }
+            button2.Invoke((Action)(() => { button2.Enabled = true; }));
+            LoadLocalFirmwares();
+        }
+
+        void ParseFirmwares(XmlTextReader reader, Dictionary<String, Firmware> firmwares)
+        {
+            reader.XmlResolver = null;
+            try
+            {
+                reader.MoveToContent();
+            }
+            catch
+            {
+                return;
+            }
+            Firmware fw = null;
+            string tempValue = "";
+            while (reader.Read())
+            {
+                if (reader.NodeType == XmlNodeType.Element)
+                {
+                    tempValue = reader.Name;
+
+                    if (tempValue == "module")
+                    {
+                        if (fw != null)
+                        {
+                            if (!firmwares.ContainsKey(fw.type.ToString()))
+                            {
+                                firmwares.Add(fw.type.ToString(), fw);
+                            }
+                            else
+                            {
+                                firmwares.Remove(fw.type.ToString());
+                                firmwares.Add(fw.type.ToString(), fw);
+                            }
+                        }
+
+                        fw = new Firmware();
+
+                    }
+
+                }
+                else if (reader.NodeType == XmlNodeType.Text)
+                {
+                    if (reader.HasValue)
+                    {
+                        switch (tempValue)
+                        {
+                            case "version":
+                                fw.fv = new Version(reader.Value);
+                                break;
+                            case "type":
+                                try
+                                {
+                                    fw.type = (ModbusModuleType)Enum.Parse(typeof(ModbusModuleType), reader.Value, true);
+                                }
+                                catch
+                                {
+                                    fw.type = ModbusModuleType.Unknown;
+                                }
+                                break;
+                            case "url":
+                                fw.url = reader.Value;
+                                break;
+                        }
+                    }
+                }
+            }
+
+            if (fw != null)
+            {
+                if (!firmwares.ContainsKey(fw.type.ToString()))
+                {
+                    firmwares.Add(fw.type.ToString(), fw);
+                }
+                else
+                {
+                    firmwares.Remove(fw.type.ToString());
+                    firmwares.Add(fw.type.ToString(), fw);
+                }
+            }
+        }
+
+        static bool ArraysEqual<T>(T[] a1, T[] a2)
+        {
+            if (ReferenceEquals(a1, a2))
+                return true;
+
+            if (a1 == null || a2 == null)
+                return false;
+
+            if (a1.Length != a2.Length)
+                return false;
+
+            EqualityComparer<T> comparer = EqualityComparer<T>.Default;
+            for (int i = 0; i < a1.Length; i++)
+            {
+                if (!comparer.Equals(a1[i], a2[i])) return false;
+            }
+            return true;
+        }
+
+        private void LoadLocalFirmwares()
+        {
+            if (File.Exists(Application.UserAppDataPath + "./Firmware/firmwares.xml"))
+            {
+                XmlTextReader reader = new XmlTextReader(Application.UserAppDataPath + "./Firmware/firmwares.xml");
+                ParseFirmwares(reader, localFirmwares);
+                reader.Close();
+            }
+        }
+    }
+}
