@@ -1,0 +1,12 @@
+using EVMEMEX.ModulyModbus.Konfigurator.Modules;
+using System;
+
+namespace EVMEMEX.ModulyModbus.Konfigurator
+{
+    public class Firmware
+    {
+        public Version fv;
+        public ModbusModuleType type;
+        public string url;
+    }
+}
