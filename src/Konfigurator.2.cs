@@ -4,8 +4,10 @@ using System;
 using System.Collections.Generic;
 using System.Drawing;
 using System.IO;
+using System.Linq;
 using System.Windows.Forms;
 using System.Xml;
+using static EVMEMEX.ModulyModbus.Konfigurator.Modules.ModbusModuleType;
 
 namespace EVMEMEX.ModulyModbus.Konfigurator
 {
@@ -417,97 +419,7 @@ namespace EVMEMEX.ModulyModbus.Konfigurator
 				// firstRecognition is set for every selection here, Unknown included.
 				firstRecognition = true;
 
-				// All pages are first put back at fixed positions 0 to 16, then every page except
-				// the chosen one, Info and Transmisja is removed. The inserts must run in
-				// ascending order, because each index assumes the pages before it are already
-				// there.
-				tabControl1.Invoke(new Action(() =>
-				{
-					if (!tabControl1.TabPages.Contains(tabPageMOD8DI8DO))
-					{
-						tabControl1.TabPages.Insert(0, tabPageMOD8DI8DO);
-					}
-					if (!tabControl1.TabPages.Contains(tabPageMOD8DI8RO))
-					{
-						tabControl1.TabPages.Insert(1, tabPageMOD8DI8RO);
-					}
-					if (!tabControl1.TabPages.Contains(tabPageMOD16DI))
-					{
-						tabControl1.TabPages.Insert(2, tabPageMOD16DI);
-					}
-					if (!tabControl1.TabPages.Contains(tabPageMOD16DO))
-					{
-						tabControl1.TabPages.Insert(3, tabPageMOD16DO);
-					}
-					if (!tabControl1.TabPages.Contains(tabPageMOD6RO))
-					{
-						tabControl1.TabPages.Insert(4, tabPageMOD6RO);
-					}
-					if (!tabControl1.TabPages.Contains(tabPageMOD16RO))
-					{
-						tabControl1.TabPages.Insert(5, tabPageMOD16RO);
-					}
-					if (!tabControl1.TabPages.Contains(tabPageMOD6TI))
-					{
-						tabControl1.TabPages.Insert(6, tabPageMOD6TI);
-					}
-					if (!tabControl1.TabPages.Contains(tabPageMOD8AI2DO))
-					{
-						tabControl1.TabPages.Insert(7, tabPageMOD8AI2DO);
-					}
-					if (!tabControl1.TabPages.Contains(tabPageMOD8AO))
-					{
-						tabControl1.TabPages.Insert(8, tabPageMOD8AO);
-					}
-					if (!tabControl1.TabPages.Contains(tabPageMOD8TO))
-					{
-						tabControl1.TabPages.Insert(9, tabPageMOD8TO);
-					}
-					if (!tabControl1.TabPages.Contains(tabPageMOD4DI))
-					{
-						tabControl1.TabPages.Insert(10, tabPageMOD4DI);
-					}
-					if (!tabControl1.TabPages.Contains(tabPageMOD4DO))
-					{
-						tabControl1.TabPages.Insert(11, tabPageMOD4DO);
-					}
-					if (!tabControl1.TabPages.Contains(tabPageMOD2I2O))
-					{
-						tabControl1.TabPages.Insert(12, tabPageMOD2I2O);
-					}
-					if (!tabControl1.TabPages.Contains(tabPageMOD1TI1DO))
-					{
-						tabControl1.TabPages.Insert(13, tabPageMOD1TI1DO);
-					}
-					if (!tabControl1.TabPages.Contains(tabPageMOD1AI))
-					{
-						tabControl1.TabPages.Insert(14, tabPageMOD1AI);
-					}
-					if (!tabControl1.TabPages.Contains(tabPageMOD1AO))
-					{
-						tabControl1.TabPages.Insert(15, tabPageMOD1AO);
-					}
-					if (!tabControl1.TabPages.Contains(tabPageMODETH))
-					{
-						tabControl1.TabPages.Insert(16, tabPageMODETH);
-					}
-
-
-					// With no module chosen, every page stays and Info is shown.
-					if (tp != null)
-					{
-						foreach (TabPage page in tabControl1.TabPages)
-						{
-							if (page != tp && page != tabPageInfo && page != tabPageTransmisja)
-								tabControl1.TabPages.Remove(page);
-						}
-					}
-					else
-					{
-						tp = tabPageInfo;
-					}
-					tabControl1.SelectedTab = tp;
-				}));
+				ShowModuleTab(tp);
 
 			}
 			catch
@@ -516,6 +428,148 @@ namespace EVMEMEX.ModulyModbus.Konfigurator
 			}
 
 		}
+		/// <summary>
+		/// Shows only the page of a module, with Transmisja and Info; with none, every page and Info.
+		/// </summary>
+		private void ShowModuleTab(TabPage tp)
+		{
+			// All pages are first put back at fixed positions 0 to 16, then every page except
+			// the chosen one, Info and Transmisja is removed. The inserts must run in
+			// ascending order, because each index assumes the pages before it are already
+			// there.
+			tabControl1.Invoke(new Action(() =>
+			{
+				if (!tabControl1.TabPages.Contains(tabPageMOD8DI8DO))
+				{
+					tabControl1.TabPages.Insert(0, tabPageMOD8DI8DO);
+				}
+				if (!tabControl1.TabPages.Contains(tabPageMOD8DI8RO))
+				{
+					tabControl1.TabPages.Insert(1, tabPageMOD8DI8RO);
+				}
+				if (!tabControl1.TabPages.Contains(tabPageMOD16DI))
+				{
+					tabControl1.TabPages.Insert(2, tabPageMOD16DI);
+				}
+				if (!tabControl1.TabPages.Contains(tabPageMOD16DO))
+				{
+					tabControl1.TabPages.Insert(3, tabPageMOD16DO);
+				}
+				if (!tabControl1.TabPages.Contains(tabPageMOD6RO))
+				{
+					tabControl1.TabPages.Insert(4, tabPageMOD6RO);
+				}
+				if (!tabControl1.TabPages.Contains(tabPageMOD16RO))
+				{
+					tabControl1.TabPages.Insert(5, tabPageMOD16RO);
+				}
+				if (!tabControl1.TabPages.Contains(tabPageMOD6TI))
+				{
+					tabControl1.TabPages.Insert(6, tabPageMOD6TI);
+				}
+				if (!tabControl1.TabPages.Contains(tabPageMOD8AI2DO))
+				{
+					tabControl1.TabPages.Insert(7, tabPageMOD8AI2DO);
+				}
+				if (!tabControl1.TabPages.Contains(tabPageMOD8AO))
+				{
+					tabControl1.TabPages.Insert(8, tabPageMOD8AO);
+				}
+				if (!tabControl1.TabPages.Contains(tabPageMOD8TO))
+				{
+					tabControl1.TabPages.Insert(9, tabPageMOD8TO);
+				}
+				if (!tabControl1.TabPages.Contains(tabPageMOD4DI))
+				{
+					tabControl1.TabPages.Insert(10, tabPageMOD4DI);
+				}
+				if (!tabControl1.TabPages.Contains(tabPageMOD4DO))
+				{
+					tabControl1.TabPages.Insert(11, tabPageMOD4DO);
+				}
+				if (!tabControl1.TabPages.Contains(tabPageMOD2I2O))
+				{
+					tabControl1.TabPages.Insert(12, tabPageMOD2I2O);
+				}
+				if (!tabControl1.TabPages.Contains(tabPageMOD1TI1DO))
+				{
+					tabControl1.TabPages.Insert(13, tabPageMOD1TI1DO);
+				}
+				if (!tabControl1.TabPages.Contains(tabPageMOD1AI))
+				{
+					tabControl1.TabPages.Insert(14, tabPageMOD1AI);
+				}
+				if (!tabControl1.TabPages.Contains(tabPageMOD1AO))
+				{
+					tabControl1.TabPages.Insert(15, tabPageMOD1AO);
+				}
+				if (!tabControl1.TabPages.Contains(tabPageMODETH))
+				{
+					tabControl1.TabPages.Insert(16, tabPageMODETH);
+				}
+
+
+				// With no module chosen, every page stays and Info is shown.
+				if (tp != null)
+				{
+					// A copy, because removing a page while its own collection is walked skips the next one.
+					foreach (TabPage page in tabControl1.TabPages.Cast<TabPage>().ToArray())
+					{
+						if (page != tp && page != tabPageInfo && page != tabPageTransmisja)
+							tabControl1.TabPages.Remove(page);
+					}
+				}
+				else
+				{
+					tp = tabPageInfo;
+				}
+				tabControl1.SelectedTab = tp;
+			}));
+		}
+
+		private TabPage ModuleTab(ModbusModuleType type) => type switch
+		{
+			MMT_16O or SDM_16O => tabPageMOD16DO,
+			MMT_6RO or SDM_6RO => tabPageMOD6RO,
+			MMT_16RO or SDM_16RO => tabPageMOD16RO,
+			MMT_8TR => tabPageMOD8TO,
+			MMT_4DO => tabPageMOD4DO,
+			MMT_1AO => tabPageMOD1AO,
+			MMT_8AO or SDM_8AO => tabPageMOD8AO,
+			MMT_16I or MMT_16IM or SDM_16I or SDM_16IM => tabPageMOD16DI,
+			MMT_4DI or MMT_4DIM => tabPageMOD4DI,
+			MMT_8I8RO => tabPageMOD8DI8RO,
+			MMT_8I8O or MMT_8I8TR or SDM_8I8O or MMT_FBD_8I8O => tabPageMOD8DI8DO,
+			MMT_2I2O => tabPageMOD2I2O,
+			MMT_8AI or MMT_8AIL or SDM_8AI => tabPageMOD8AI2DO,
+			MMT_1AI => tabPageMOD1AI,
+			MMT_6TE or SDM_6TE => tabPageMOD6TI,
+			MMT_1TE => tabPageMOD1TI1DO,
+			MMT_ETH => tabPageMODETH,
+			_ => null
+		};
+
+		private void WriteTransmissionConfig(XmlWriter writer)
+		{
+			ModuleWindow.WriteElement(writer, "Transmission", "Baudrate", baudrateCmb.Text, "Parity", parityCmb.Text, "DataBits", dataBitsCmb.Text, "StopBits", stopBitsCmb.Text, "ModbusType", modbusTypeCmb.Text);
+		}
+
+		// Registers 2-6 hold the indices of the five transmission combos.
+		private void WriteTransmissionControls()
+		{
+			ModbusModule.WriteRegisters(2, (ushort)baudrateCmb.SelectedIndex, (ushort)parityCmb.SelectedIndex, (ushort)dataBitsCmb.SelectedIndex, (ushort)stopBitsCmb.SelectedIndex, (ushort)modbusTypeCmb.SelectedIndex);
+		}
+
+		private void RestoreTransmissionControls()
+		{
+			ushort[] header = ModbusModule.modbusHeader.registers;
+			baudrateCmb.SelectedIndex = header[2];
+			parityCmb.SelectedIndex = header[3];
+			dataBitsCmb.SelectedIndex = header[4];
+			stopBitsCmb.SelectedIndex = header[5];
+			modbusTypeCmb.SelectedIndex = header[6];
+		}
+
 		private void LinkLabel1_LinkClicked(object sender, LinkLabelLinkClickedEventArgs e)
 		{
 			// In .NET Framework, ProcessStartInfo uses the shell by default, so the link address

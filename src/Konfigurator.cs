@@ -1,6 +1,7 @@
 using Microsoft.Win32;
 using EVMEMEX.LED;
 using EVMEMEX.ModulyModbus.Konfigurator.Modules;
+using EVMEMEX.ModulyModbus.Konfigurator.OKnieModulu;
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -32,6 +33,13 @@ namespace EVMEMEX.ModulyModbus.Konfigurator
         private TaskbarNotifier taskbarNotifier1 = new TaskbarNotifier();
 
         private Dictionary<String, Firmware> remoteFirmwares = new Dictionary<string, Firmware>();
+        private Dictionary<String, Firmware> localFirmwares = new Dictionary<string, Firmware>();
+
+        private ModbusModule module;
+        // Static, as _() is.
+        private static ResourceManager rm;
+        private LanguageType language;
+        private USBStatusType USBStatusValue;
 
         public Konfigurator()
         {
@@ -167,6 +175,25 @@ namespace EVMEMEX.ModulyModbus.Konfigurator
             ChangeLanguage();
         }
 
+        /// <summary>Picks the language saved in the registry, Polski when none is.</summary>
+        void InitialTranslate()
+        {
+            // A fresh profile may have no Software key, which ComboBox1_SelectedIndexChanged opens.
+            object saved = Registry.CurrentUser.CreateSubKey(@"Software\EVMEMEX\Konfigurator Modbus").GetValue("Language", LanguageType.Polski.ToString());
+            LangComboBox.SelectedIndex = (int)Enum.Parse(typeof(LanguageType), saved.ToString());
+        }
+
+        void ChangeLanguage()
+        {
+            saveToolTip.SetToolTip(saveButton, _("SAVE"));
+            uploadToolTip.SetToolTip(sendToDevice, _("SEND"));
+            downloadToolTip.SetToolTip(connectButton, _("RELOAD"));
+            onlineTooltip.SetToolTip(connectionButton, _("ONLINE"));
+            button2.Text = _("CHECK_FIRMWARE");
+            tabPageTransmisja.Text = _("TRANSMISSION");
+            ShowUSBStatus();
+        }
+
         void ShowUSBStatus()
         {
             switch (USBStatusValue)
@@ -264,6 +291,154 @@ namespace EVMEMEX.ModulyModbus.Konfigurator
             }
         }
 
+        void Module_OnSpecifiedDeviceArrived(object sender, EventArgs e)
+        {
+            Invoke((Action)(() =>
+            {
+                USBStatusValue = USBStatusType.Connected;
+                ShowUSBStatus();
+                PauseModule(false);
+            }));
+        }
+
+        void Module_OnSpecifiedDeviceRemoved(object sender, EventArgs e)
+        {
+            Invoke((Action)(() =>
+            {
+                USBStatusValue = USBStatusType.NotFound;
+                DeviceType.Text = "";
+                firstRecognition = true;
+                ShowUSBStatus();
+                PauseModule(true);
+            }));
+        }
+
+        void Module_OnModbusModuleRecognizedType(object sender, ModbusModuleType type)
+        {
+            Invoke((Action)(() =>
+            {
+                DeviceType.Text = _(type.ToString());
+                if (firstRecognition)
+                {
+                    firstRecognition = false;
+                    ShowModuleTab(ModuleTab(type));
+                }
+                PauseModule(ModbusModule.Paused);
+            }));
+        }
+
+        void Update_ProgressChanged(object sender, ProgressChangedEventArgs e)
+        {
+            if (!ModbusModule.Paused)
+            {
+                RestoreTransmissionControls();
+            }
+        }
+
+        void Module_OnModbusModuleRead8DI8DO(object sender, MOD8DI8DOData args)
+        {
+            ModuleWindow.SetBits(groupBox1, "MOD8DI8DOcbDI", args.Inputs);
+            ModuleWindow.SetBits(groupBox3, "MOD8DI8DOcbDO", args.Outputs);
+        }
+
+        void module_OnModbusModuleRead8DI8RO(object sender, MOD8DI8ROData args)
+        {
+            ModuleWindow.SetBits(groupBox7, "MOD8DI8ROcbDI", args.Inputs);
+            ModuleWindow.SetBits(groupBox8, "MOD8DI8ROcbDO", args.Outputs);
+        }
+
+        void Module_OnModbusModuleRead16DI(object sender, MOD16DIData args)
+        {
+            ModuleWindow.SetBits(groupBox16DI, "MOD16DIcbDI", args.Inputs);
+            ModuleWindow.SetBits(groupBox16DI, "MOD16DIif", args.InputsFilter);
+        }
+
+        void module_OnModbusModuleRead6RO(object sender, MOD6ROData args)
+        {
+            ModuleWindow.SetBits(groupBox6RO, "MOD6ROcbDO", args.Outputs);
+        }
+
+        void Module_OnModbusModuleRead16DO(object sender, MOD16DOData args)
+        {
+            ModuleWindow.SetBits(groupBox16DO, "MOD16DOcbDO", args.Outputs);
+        }
+
+        void module_OnModbusModuleRead16RO(object sender, MOD16ROData args)
+        {
+            ModuleWindow.SetBits(groupBox16RO, "MOD16ROcbDO", args.Outputs);
+        }
+
+        void module_OnModbusModuleRead6TI(object sender, MOD6TIData args)
+        {
+            ModuleWindow.Set(groupBox6TI, "MOD6TIval", args.Values.Select(Degrees));
+            ModuleWindow.SetBits(groupBox6TI, "MOD6TIif", args.InputsFilter);
+        }
+
+        void Module_OnModbusModuleRead8AI2DO(object sender, MOD8AI2DOData args)
+        {
+            ModuleWindow.Set(groupBox8AI2DO, "MOD8AI2DOval", args.Values);
+            ModuleWindow.SetBits(groupBox8AI2DO, "MOD8AI2DOif", args.InputsFilter);
+            ModuleWindow.SetBits(groupBox8AI2DO, "MOD8AI2DOcbDO", args.Outputs);
+        }
+
+        void module_OnModbusModuleRead8AO(object sender, MOD8AOData args)
+        {
+            ModuleWindow.Set(groupBox8AO, "MOD8AOao", args.Values);
+        }
+
+        void Module_OnModbusModuleRead8TO(object sender, MOD8TOData args)
+        {
+            ModuleWindow.SetBits(groupBox8TO, "MOD8TOcbDO", args.Outputs);
+        }
+
+        void Module_OnModbusModuleRead4DO(object sender, MOD4DOData args)
+        {
+            ModuleWindow.SetBits(groupBox4DO, "MOD4DOcbDO", args.Outputs);
+        }
+
+        void Module_OnModbusModuleRead2I2O(object sender, MOD2I2OData args)
+        {
+            ModuleWindow.SetBits(groupBox6, "MOD2I2OcbDI", args.Inputs);
+            ModuleWindow.SetBits(groupBox2, "MOD2I2OcbDO", args.Outputs);
+        }
+
+        void Module_OnModbusModuleRead1AI(object sender, MOD1AIData args)
+        {
+            ModuleWindow.Set(groupBox1AI, "MOD1AIval", new[] { args.Value });
+            ModuleWindow.SetBits(groupBox1AI, "MOD1AIif", args.InputsFilter);
+        }
+
+        void module_OnModbusModuleRead1AO(object sender, MOD1AOData args)
+        {
+            ModuleWindow.Set(groupBox1AOIn, "MOD1AOval", new[] { args.Input });
+            ModuleWindow.Set(groupBox1AOut, "MOD1AOao", new[] { args.Output });
+        }
+
+        void Module_OnModbusModuleRead1TI1DO(object sender, MOD1TI1DOData args)
+        {
+            ModuleWindow.Set(groupBox1TI1DO, "MOD1TI1DOval", new[] { Degrees(args.Value) });
+            ModuleWindow.SetBits(groupBox1TI1DO, "MOD1TI1DOcbDO", args.Outputs);
+        }
+
+        void Module_OnModbusModuleReadETH(object sender, MODETHData args)
+        {
+            ModuleWindow.SetBits(modEthInputGroup, "MODETHcbDI", args.Inputs);
+            ModuleWindow.SetBits(modEthOutputGroup, "MODETHcbDO", args.Outputs);
+        }
+
+        // Temperatures come in tenths of a degree.
+        static string Degrees(short value)
+        {
+            return (value / 10.0).ToString("0.0");
+        }
+
+        void Button2_Click(object sender, EventArgs e)
+        {
+            // The checker enables the button again when it is done.
+            button2.Enabled = false;
+            firmwareChecker.RunWorkerAsync();
+        }
+
         void FirmwareChecker_DoWork(object sender, DoWorkEventArgs e)
         {
             String updatedFirmwares = "";
@@ -274,9 +449,9 @@ namespace EVMEMEX.ModulyModbus.Konfigurator
             XmlTextReader reader = new XmlTextReader(Branding.FirmwareXMLLocation);
             ParseFirmwares(reader, remoteFirmwares);
             reader.Close();
-            if (File.Exists(Application.UserAppDataPath + "./Firmware/firmwares.xml"))
+            if (File.Exists(Application.UserAppDataPath + "/Firmware/firmwares.xml"))
             {
-                reader = new XmlTextReader(Application.UserAppDataPath + "./Firmware/firmwares.xml");
+                reader = new XmlTextReader(Application.UserAppDataPath + "/Firmware/firmwares.xml");
                 ParseFirmwares(reader, localFirmwares);
                 reader.Close();
                 foreach (var fwr in remoteFirmwares)
@@ -288,15 +463,15 @@ namespace EVMEMEX.ModulyModbus.Konfigurator
                             updatedFirmwares += _(fwr.Key) + ", ";
                             Console.WriteLine("sciagam " + fwr.Key);
                             WebClient client1 = new WebClient();
-                            client1.DownloadFile(fwr.Value.url, Application.UserAppDataPath + "./Firmware/" + Path.GetFileName(fwr.Value.url));
-                            XDocument doc = XDocument.Load(Application.UserAppDataPath + "./Firmware/firmwares.xml");
+                            client1.DownloadFile(fwr.Value.url, Application.UserAppDataPath + "/Firmware/" + Path.GetFileName(fwr.Value.url));
+                            XDocument doc = XDocument.Load(Application.UserAppDataPath + "/Firmware/firmwares.xml");
                             IEnumerable<XElement> modules = from el in doc.Descendants("module") where (string)el.Element("type") == fwr.Value.type.ToString() select el;
                             foreach (XElement el in modules)
                             {
                                 el.SetElementValue("version", fwr.Value.fv);
-                                el.SetElementValue("url", "./Firmware/" + Path.GetFileName(fwr.Value.url));
+                                el.SetElementValue("url", "/Firmware/" + Path.GetFileName(fwr.Value.url));
                             }
-                            doc.Save(Application.UserAppDataPath + "./Firmware/firmwares.xml");
+                            doc.Save(Application.UserAppDataPath + "/Firmware/firmwares.xml");
                         }
                         else
                         {
@@ -305,18 +480,18 @@ namespace EVMEMEX.ModulyModbus.Konfigurator
                             {
                                 Console.WriteLine("Brakuje pliku, ściągam");
                                 var client = new WebClient();
-                                client.DownloadFile(fwr.Value.url, Application.UserAppDataPath + "./Firmware/" + Path.GetFileName(fwr.Value.url));
+                                client.DownloadFile(fwr.Value.url, Application.UserAppDataPath + "/Firmware/" + Path.GetFileName(fwr.Value.url));
                                 updatedFirmwares += _(fwr.Key) + ", ";
                             }
                             else
                             {
                                 var client = new WebClient();
                                 byte[] remoteData = client.DownloadData(fwr.Value.url);
-                                byte[] localData = File.ReadAllBytes(Application.UserAppDataPath + "./Firmware/" + Path.GetFileName(fwr.Value.url));
+                                byte[] localData = File.ReadAllBytes(Application.UserAppDataPath + "/Firmware/" + Path.GetFileName(fwr.Value.url));
                                 if (ArraysEqual<byte>(remoteData, localData) == false)
                                 {
                                     Console.WriteLine("Błędny plik, ściągam");
-                                    client.DownloadFile(fwr.Value.url, Application.UserAppDataPath + "./Firmware/" + Path.GetFileName(fwr.Value.url));
+                                    client.DownloadFile(fwr.Value.url, Application.UserAppDataPath + "/Firmware/" + Path.GetFileName(fwr.Value.url));
                                     updatedFirmwares += _(fwr.Key) + ", ";
                                 }
                             }
@@ -326,15 +501,15 @@ namespace EVMEMEX.ModulyModbus.Konfigurator
                     {
                         Console.WriteLine("dodaje " + fwr.Key);
                         WebClient client1 = new WebClient();
-                        client1.DownloadFile(fwr.Value.url, Application.UserAppDataPath + "./Firmware/" + Path.GetFileName(fwr.Value.url));
+                        client1.DownloadFile(fwr.Value.url, Application.UserAppDataPath + "/Firmware/" + Path.GetFileName(fwr.Value.url));
                         updatedFirmwares += _(fwr.Key) + ", ";
-                        XDocument doc = XDocument.Load(Application.UserAppDataPath + "./Firmware/firmwares.xml");
+                        XDocument doc = XDocument.Load(Application.UserAppDataPath + "/Firmware/firmwares.xml");
                         doc.Element("firmwares").Add(new XElement("module",
                            new XElement("type", fwr.Value.type),
                            new XElement("version", fwr.Value.fv),
-                           new XElement("url", "./Firmware/" + Path.GetFileName(fwr.Value.url))
+                           new XElement("url", "/Firmware/" + Path.GetFileName(fwr.Value.url))
                        ));
-                        doc.Save(Application.UserAppDataPath + "./Firmware/firmwares.xml");
+                        doc.Save(Application.UserAppDataPath + "/Firmware/firmwares.xml");
                     }
                 }
             }
@@ -350,7 +525,7 @@ namespace EVMEMEX.ModulyModbus.Konfigurator
                     filesDoc.Element("firmwares").Add(new XElement("module",
                      new XElement("type", fwr.Value.type),
                      new XElement("version", fwr.Value.fv),
-                     new XElement("url", "./Firmware/" + Path.GetFileName(fwr.Value.url))
+                     new XElement("url", "/Firmware/" + Path.GetFileName(fwr.Value.url))
                  ));
                     updatedFirmwares += _(fwr.Key) + ", ";
                 }
@@ -474,9 +649,9 @@ namespace EVMEMEX.ModulyModbus.Konfigurator
 
         private void LoadLocalFirmwares()
         {
-            if (File.Exists(Application.UserAppDataPath + "./Firmware/firmwares.xml"))
+            if (File.Exists(Application.UserAppDataPath + "/Firmware/firmwares.xml"))
             {
-                XmlTextReader reader = new XmlTextReader(Application.UserAppDataPath + "./Firmware/firmwares.xml");
+                XmlTextReader reader = new XmlTextReader(Application.UserAppDataPath + "/Firmware/firmwares.xml");
                 ParseFirmwares(reader, localFirmwares);
                 reader.Close();
             }
