@@ -353,20 +353,11 @@ namespace EVMEMEX.ModulyModbus.Konfigurator
             ModuleWindow.SetBits(groupBox16DI, "MOD16DIif", args.InputsFilter);
         }
 
-        void module_OnModbusModuleRead6RO(object sender, MOD6ROData args)
-        {
-            ModuleWindow.SetBits(groupBox6RO, "MOD6ROcbDO", args.Outputs);
-        }
+        void module_OnModbusModuleRead6RO(object sender, MOD6ROData args) => ModuleWindow.SetBits(groupBox6RO, "MOD6ROcbDO", args.Outputs);
 
-        void Module_OnModbusModuleRead16DO(object sender, MOD16DOData args)
-        {
-            ModuleWindow.SetBits(groupBox16DO, "MOD16DOcbDO", args.Outputs);
-        }
+        void Module_OnModbusModuleRead16DO(object sender, MOD16DOData args) => ModuleWindow.SetBits(groupBox16DO, "MOD16DOcbDO", args.Outputs);
 
-        void module_OnModbusModuleRead16RO(object sender, MOD16ROData args)
-        {
-            ModuleWindow.SetBits(groupBox16RO, "MOD16ROcbDO", args.Outputs);
-        }
+        void module_OnModbusModuleRead16RO(object sender, MOD16ROData args) => ModuleWindow.SetBits(groupBox16RO, "MOD16ROcbDO", args.Outputs);
 
         void module_OnModbusModuleRead6TI(object sender, MOD6TIData args)
         {
@@ -381,20 +372,11 @@ namespace EVMEMEX.ModulyModbus.Konfigurator
             ModuleWindow.SetBits(groupBox8AI2DO, "MOD8AI2DOcbDO", args.Outputs);
         }
 
-        void module_OnModbusModuleRead8AO(object sender, MOD8AOData args)
-        {
-            ModuleWindow.Set(groupBox8AO, "MOD8AOao", args.Values);
-        }
+        void module_OnModbusModuleRead8AO(object sender, MOD8AOData args) => ModuleWindow.Set(groupBox8AO, "MOD8AOao", args.Values);
 
-        void Module_OnModbusModuleRead8TO(object sender, MOD8TOData args)
-        {
-            ModuleWindow.SetBits(groupBox8TO, "MOD8TOcbDO", args.Outputs);
-        }
+        void Module_OnModbusModuleRead8TO(object sender, MOD8TOData args) => ModuleWindow.SetBits(groupBox8TO, "MOD8TOcbDO", args.Outputs);
 
-        void Module_OnModbusModuleRead4DO(object sender, MOD4DOData args)
-        {
-            ModuleWindow.SetBits(groupBox4DO, "MOD4DOcbDO", args.Outputs);
-        }
+        void Module_OnModbusModuleRead4DO(object sender, MOD4DOData args) => ModuleWindow.SetBits(groupBox4DO, "MOD4DOcbDO", args.Outputs);
 
         void Module_OnModbusModuleRead2I2O(object sender, MOD2I2OData args)
         {

@@ -8,7 +8,6 @@ namespace EVMEMEX.ModulyModbus.Konfigurator
         [STAThread]
         static void Main()
         {
-            Application.EnableVisualStyles();
             Application.Run(new Konfigurator());
         }
     }

@@ -11,13 +11,12 @@ namespace UsbLibrary
 {
     public class UsbHidPort
     {
-        /// <summary>Takes a Modbus RTU request frame and gives the module's answer frame, or null when nothing answers.</summary>
         public byte[] Transfer(byte[] request)
         {
             string file = Environment.GetEnvironmentVariable("STUB_MODULE");
             if (file == null || !File.Exists(file) || request.Length < 8 || ModbusModule.Crc(request, request.Length - 2) != (request[request.Length - 2] | request[request.Length - 1] << 8)) return null;
             ushort[] registers = new ushort[64];
-            foreach (string[] line in File.ReadAllLines(file).Select(l => l.Split('=')).Where(l => l.Length == 2))
+            foreach (string[] line in File.ReadAllLines(file).Select(l => l.Split('=')).Where(l => l.Length == 2 && l[1].Length > 0))
             {
                 registers[int.Parse(line[0])] = ushort.Parse(line[1]);
             }

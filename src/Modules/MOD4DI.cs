@@ -4,7 +4,7 @@ using System.Xml;
 
 namespace EVMEMEX.ModulyModbus.Konfigurator.Modules
 {
-    /// <summary>A 4DI read: each field group is read on its own, and its state tells whether that read succeeded.</summary>
+    // Each field group is read on its own; its state tells whether that read succeeded.
     public class MOD4DIData
     {
         public ushort Inputs, InputsFilter, Capture, Status;

@@ -15,7 +15,7 @@ namespace EVMEMEX.ModulyModbus.Konfigurator.Modules
         SDM_16I, SDM_16IM, SDM_16O, SDM_6RO, SDM_16RO, SDM_6TE, MMT_8AIL, SDM_8AI, SDM_8AO, MMT_4DIM
     }
 
-    /// <summary>Registers 0-6 of the module: its type, firmware version and transmission settings.</summary>
+    // Registers 0-6: type, firmware version, transmission.
     public class ModbusHeader
     {
         public ModbusModuleType type;
@@ -24,7 +24,6 @@ namespace EVMEMEX.ModulyModbus.Konfigurator.Modules
 
     public delegate void ModbusModuleRecognizedTypeEventHandler(object sender, ModbusModuleType type);
 
-    /// <summary>The module on the USB link: watches for it, recognises it and reads it while not paused.</summary>
     public class ModbusModule
     {
         public static bool Paused;
@@ -96,7 +95,6 @@ namespace EVMEMEX.ModulyModbus.Konfigurator.Modules
             }
         }
 
-        /// <summary>Reads the block of the module's family and raises its read event.</summary>
         void ReadModule()
         {
             ushort[] r = new ushort[20];
@@ -150,7 +148,6 @@ namespace EVMEMEX.ModulyModbus.Konfigurator.Modules
             return value[0];
         }
 
-        /// <summary>Reads holding registers from address on (function 03).</summary>
         public static ReadState ReadRegisters(int address, ushort[] values)
         {
             byte[] answer = Transfer(3, address, values.Length);
@@ -159,7 +156,6 @@ namespace EVMEMEX.ModulyModbus.Konfigurator.Modules
             return ReadState.Success;
         }
 
-        /// <summary>Writes holding registers from address on (function 16).</summary>
         public static ReadState WriteRegisters(int address, params ushort[] values)
         {
             byte[] data = new byte[1 + values.Length * 2];
@@ -172,7 +168,7 @@ namespace EVMEMEX.ModulyModbus.Konfigurator.Modules
             return Transfer(16, address, values.Length, data) == null ? ReadState.Error : ReadState.Success;
         }
 
-        /// <summary>Sends one Modbus RTU request to slave 1; the answer, or null when there is none, its CRC is wrong or it is an exception.</summary>
+        // A Modbus RTU request to slave 1; null when no answer, a wrong CRC or an exception comes back.
         static byte[] Transfer(byte function, int address, int count, params byte[] data)
         {
             List<byte> request = new List<byte> { 1, function, (byte)(address >> 8), (byte)address, (byte)(count >> 8), (byte)count };
@@ -186,7 +182,6 @@ namespace EVMEMEX.ModulyModbus.Konfigurator.Modules
             return answer;
         }
 
-        /// <summary>CRC-16 of Modbus RTU (polynomial 0xA001, start 0xFFFF) over the first length bytes.</summary>
         public static ushort Crc(IList<byte> frame, int length)
         {
             ushort crc = 0xFFFF;
@@ -198,7 +193,6 @@ namespace EVMEMEX.ModulyModbus.Konfigurator.Modules
             return crc;
         }
 
-        /// <summary>The frame with its CRC appended, low byte first.</summary>
         public static byte[] AddCrc(List<byte> frame)
         {
             ushort crc = Crc(frame, frame.Count);

@@ -8,27 +8,16 @@ using System.Xml;
 
 namespace EVMEMEX.ModulyModbus.Konfigurator.OKnieModulu
 {
-    /// <summary>
-    /// Builds a module page's controls and reads or sets them by name. A control is named by its module,
-    /// its kind and its index in hex, e.g. MOD16DIif0: cbDI is a lamp (input), cbDO a check box (output),
-    /// if a check box (input filter), val a label (value), ao a number 0-10000 (analog output).
-    /// </summary>
+    // Builds a module page's controls and reads or sets them by name: module, kind and index in hex, e.g. MOD16DIif0.
+    // cbDI is a lamp (input), cbDO a check box (output), if a check box (input filter), val a label (value), ao a number (analog output).
     public static class ModuleWindow
     {
-        static readonly Dictionary<string, string> titles = new Dictionary<string, string>
-        {
-            ["cbDI"] = "DI", ["cbDO"] = "DO", ["if"] = "Filter", ["val"] = "Value", ["ao"] = "AO",
-            ["cnt"] = "Counter", ["ccnt"] = "Captured", ["cc"] = "Capture", ["cs"] = "Status"
-        };
-
-        /// <summary>Adds to box a table named table: a row per index with one control of each kind.</summary>
+        // A table in box: a row per index, with one control of each kind.
         public static void Create(Control box, string table, string module, int count, params string[] kinds)
         {
-            // Placed below the tables already in the box, so that an auto-sized box grows around them.
+            // Below the tables already there, so that the box grows around them.
             Control last = box.Controls.Count == 0 ? null : box.Controls[box.Controls.Count - 1];
             TableLayoutPanel t = new TableLayoutPanel { Name = table, AutoSize = true, ColumnCount = kinds.Length + 1, Location = new Point(box.DisplayRectangle.X, last?.Bottom ?? box.DisplayRectangle.Y) };
-            t.Controls.Add(new Label { AutoSize = true });
-            foreach (string kind in kinds) t.Controls.Add(new Label { Text = titles[kind], AutoSize = true });
             for (int i = 0; i < count; i++)
             {
                 t.Controls.Add(new Label { Text = (i + 1).ToString(), AutoSize = true });
@@ -43,7 +32,6 @@ namespace EVMEMEX.ModulyModbus.Konfigurator.OKnieModulu
             box.Controls.Add(t);
         }
 
-        /// <summary>The controls prefix0, prefix1, ... found in box.</summary>
         static IEnumerable<Control> Find(Control box, string prefix)
         {
             for (int i = 0; ; i++)
@@ -54,16 +42,15 @@ namespace EVMEMEX.ModulyModbus.Konfigurator.OKnieModulu
             }
         }
 
-        /// <summary>Lights the lamps or checks the boxes prefix0, prefix1, ... from the bits of value.</summary>
         public static void SetBits(Control box, string prefix, int value)
         {
             Set(box, prefix, Enumerable.Range(0, 16).Select(i => (value >> i & 1) != 0));
         }
 
-        /// <summary>Sets the controls prefix0, prefix1, ... to values, on the window's thread.</summary>
+        // On the window's thread; not while the page is off the window.
         public static void Set(Control box, string prefix, IEnumerable values)
         {
-            box.Invoke((Action)(() =>
+            box.FindForm()?.Invoke((Action)(() =>
             {
                 foreach (var c in Find(box, prefix).Zip(values.Cast<object>(), (control, value) => new { control, value }))
                 {
@@ -75,19 +62,17 @@ namespace EVMEMEX.ModulyModbus.Konfigurator.OKnieModulu
             }));
         }
 
-        /// <summary>The check boxes prefix0, prefix1, ... as the bits of one register.</summary>
         public static ushort GetBits(Control box, string prefix)
         {
             return (ushort)Find(box, prefix).Select((c, i) => (c as CheckBox).Checked ? 1 << i : 0).Sum();
         }
 
-        /// <summary>The numbers prefix0, prefix1, ...</summary>
         public static ushort[] GetValues(Control box, string prefix)
         {
             return Find(box, prefix).Select(c => (ushort)(c as NumericUpDown).Value).ToArray();
         }
 
-        /// <summary>Writes an element named module with one child per field: name, value, name, value, ...</summary>
+        // fields: name, value, name, value, ...
         public static void WriteElement(XmlWriter writer, string module, params object[] fields)
         {
             writer.WriteStartElement(module);

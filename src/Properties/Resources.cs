@@ -3,7 +3,7 @@ using System.Drawing;
 namespace EVMEMEX.ModulyModbus.Konfigurator.Properties
 {
     /// <summary>The toolbar images, embedded from Resources/*.png (blank placeholders).</summary>
-    static class Resources
+    public static class Resources
     {
         public static Bitmap online { get; } = Load("online");
         public static Bitmap offline { get; } = Load("offline");
