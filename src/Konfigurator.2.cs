@@ -523,6 +523,8 @@ namespace EVMEMEX.ModulyModbus.Konfigurator
 				{
 					tp = tabPageInfo;
 				}
+				// Under Mono a page put in where the selected one was stays hidden unless the selection changes.
+				tabControl1.SelectedIndex = -1;
 				tabControl1.SelectedTab = tp;
 			}));
 		}

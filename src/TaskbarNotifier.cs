@@ -29,6 +29,7 @@ namespace EVMEMEX.ModulyModbus.Konfigurator
             Rectangle screen = Screen.PrimaryScreen.WorkingArea;
             Location = new Point(screen.Right - Width, screen.Bottom - Height);
             Show();
+            timer.Stop();
             timer.Interval = timeToShow + timeToStay + timeToHide;
             timer.Start();
         }
