@@ -57,6 +57,12 @@ namespace EVMEMEX.ModulyModbus.Konfigurator
 
 
             firmwareChecker.DoWork += FirmwareChecker_DoWork;
+            firmwareChecker.RunWorkerCompleted += (sender, args) =>
+            {
+                // A list or file that could not be downloaded ends the check.
+                if (args.Error != null) taskbarNotifier1.Show("update", _("MSG_ERROR"), 1000, 2000, 1000);
+                button2.Enabled = true;
+            };
             firmwareChecker.WorkerSupportsCancellation = true;
 
             softwareVersion.Text = Assembly.GetExecutingAssembly().GetName().Version.ToString();
@@ -170,7 +176,8 @@ namespace EVMEMEX.ModulyModbus.Konfigurator
                     rm = new ResourceManager("EVMEMEX.ModulyModbus.Konfigurator.Resources.Lang.czech", Assembly.GetExecutingAssembly());
                     break;
             }
-            Registry.CurrentUser.OpenSubKey("Software", true).CreateSubKey("EVMEMEX").CreateSubKey("Konfigurator Modbus").SetValue("Language", language.ToString());
+            using (RegistryKey key = Registry.CurrentUser.CreateSubKey(@"Software\EVMEMEX\Konfigurator Modbus"))
+                key.SetValue("Language", language.ToString());
 
             ChangeLanguage();
         }
@@ -178,8 +185,9 @@ namespace EVMEMEX.ModulyModbus.Konfigurator
         /// <summary>Picks the language saved in the registry, Polski when none is.</summary>
         void InitialTranslate()
         {
-            // A fresh profile may have no Software key, which ComboBox1_SelectedIndexChanged opens.
-            object saved = Registry.CurrentUser.CreateSubKey(@"Software\EVMEMEX\Konfigurator Modbus").GetValue("Language", LanguageType.Polski.ToString());
+            object saved;
+            using (RegistryKey key = Registry.CurrentUser.CreateSubKey(@"Software\EVMEMEX\Konfigurator Modbus"))
+                saved = key.GetValue("Language", LanguageType.Polski.ToString());
             LangComboBox.SelectedIndex = (int)Enum.Parse(typeof(LanguageType), saved.ToString());
         }
 
@@ -533,11 +541,12 @@ namespace EVMEMEX.ModulyModbus.Konfigurator
         void ParseFirmwares(XmlTextReader reader, Dictionary<String, Firmware> firmwares)
         {
             reader.XmlResolver = null;
+            // A local list that can't be read counts as none; a remote one fails the check.
             try
             {
                 reader.MoveToContent();
             }
-            catch
+            catch when (firmwares != remoteFirmwares)
             {
                 return;
             }

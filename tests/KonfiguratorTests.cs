@@ -327,8 +327,10 @@ public class KonfiguratorTests : IDisposable
                 Assert.Equal(Konfigurator._("NO_NEW_FIRMWARE"), Check());
                 File.WriteAllText(server.Folder + "firmwares.xml", File.ReadAllText(server.Folder + "firmwares.xml").Replace("2.0", "2.1"));
                 Assert.Equal(Konfigurator._("NEW_FIRMWARE_AVAILABLE") + "MMT_6TE.", Check());
+                File.Delete(server.Folder + "MMT_4DI.hex");
+                Assert.Equal(Konfigurator._("MSG_ERROR"), Check());
                 server.Dispose();
-                Assert.Equal(Konfigurator._("NO_NEW_FIRMWARE"), Check());
+                Assert.Equal(Konfigurator._("MSG_ERROR"), Check());
             });
         }
     }
