@@ -1,7 +1,6 @@
 using EVMEMEX.ModulyModbus.Konfigurator.Modules;
 using EVMEMEX.ModulyModbus.Konfigurator.OKnieModulu;
 using System;
-using System.Collections.Generic;
 using System.Drawing;
 using System.IO;
 using System.Linq;
@@ -20,7 +19,7 @@ namespace EVMEMEX.ModulyModbus.Konfigurator
 			// file.
 			if (ModbusModule.modbusHeader.type == ModbusModuleType.Unknown)
 			{
-				MessageBox.Show(@_("MSG_UNKNOWN_MODULE"), @_("MSG_ERROR"), MessageBoxButtons.OK, MessageBoxIcon.Exclamation, MessageBoxDefaultButton.Button1);
+				MessageBox.Show(_("MSG_UNKNOWN_MODULE"), _("MSG_ERROR"), MessageBoxButtons.OK, MessageBoxIcon.Exclamation, MessageBoxDefaultButton.Button1);
 				return;
 			}
 
@@ -291,7 +290,7 @@ namespace EVMEMEX.ModulyModbus.Konfigurator
 					break;
 
 				default:
-					MessageBox.Show(@_("MSG_ON_SEND_ERROR"), @_("MSG_ERROR"), MessageBoxButtons.OK, MessageBoxIcon.Exclamation, MessageBoxDefaultButton.Button1);
+					MessageBox.Show(_("MSG_ON_SEND_ERROR"), _("MSG_ERROR"), MessageBoxButtons.OK, MessageBoxIcon.Exclamation, MessageBoxDefaultButton.Button1);
 					// Returning here skips the transmission write and leaves the module paused.
 					return;
 			}

@@ -1,13 +1,10 @@
 using Microsoft.Win32;
-using EVMEMEX.LED;
 using EVMEMEX.ModulyModbus.Konfigurator.Modules;
 using EVMEMEX.ModulyModbus.Konfigurator.OKnieModulu;
 using System;
-using System.Collections;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.IO;
-using System.IO.Ports;
 using System.Linq;
 using System.Net;
 using System.Reflection;
@@ -146,13 +143,11 @@ namespace EVMEMEX.ModulyModbus.Konfigurator
 
             module.CheckDevicePresent();
 
-            SoftwareChecker checker = new SoftwareChecker();
+            new SoftwareChecker();
         }
 
         private void ComboBox1_SelectedIndexChanged(object sender, EventArgs e)
         {
-            var resourceNames = Assembly.GetExecutingAssembly().GetManifestResourceNames();
-
             switch (LangComboBox.SelectedIndex)
             {
                 case 0:
@@ -434,7 +429,6 @@ namespace EVMEMEX.ModulyModbus.Konfigurator
             String updatedFirmwares = "";
             LoadLocalFirmwares();
             //download remote xml
-            updatedFirmwares = string.Empty;
             remoteFirmwares.Clear();
             XmlTextReader reader = new XmlTextReader(Branding.FirmwareXMLLocation);
             ParseFirmwares(reader, remoteFirmwares);
