@@ -5,7 +5,7 @@ namespace EVMEMEX.ModulyModbus.Konfigurator
 {
     public class Firmware
     {
-        public Version fv;
+        public Version version;
         public ModbusModuleType type;
         public string url;
     }

@@ -9,7 +9,7 @@ namespace EVMEMEX.ModulyModbus.Konfigurator
         private System.ComponentModel.IContainer components = null;
 
         private Button saveButton = ToolButton(), connectButton = ToolButton(), sendToDevice = ToolButton(), connectionButton = ToolButton();
-        private Button button2 = new Button { AutoSize = true };
+        private Button checkFirmwareButton = new Button { AutoSize = true };
         private ComboBox currentDeviceCombo = Combo("-", "MMT-8I8O", "MMT-8I8RO", "MMT-16I", "MMT-16O", "MMT-6RO", "MMT-16RO", "MMT-6TE", "MMT-8AI2DO", "MMT-8AO", "MMT-8TR", "MMT-4DI", "MMT-4DO", "MMT-2I2O", "MMT-1TE", "MMT-1AI", "MMT-1AO", "MMT-ETH");
         private ComboBox baudrateCmb = Combo("2400", "4800", "9600", "19200", "38400", "57600", "115200"), parityCmb = Combo("None", "Even", "Odd"), dataBitsCmb = Combo("7", "8"), stopBitsCmb = Combo("1", "2"), modbusTypeCmb = Combo("RTU", "ASCII");
         private ComboBox LangComboBox = Combo("Polski", "English", "Deutsch", "Русский", "Český");
@@ -22,8 +22,8 @@ namespace EVMEMEX.ModulyModbus.Konfigurator
             tabPageMOD8AO = new TabPage("MMT-8AO"), tabPageMOD8TO = new TabPage("MMT-8TR"), tabPageMOD4DI = new TabPage("MMT-4DI"), tabPageMOD4DO = new TabPage("MMT-4DO"),
             tabPageMOD2I2O = new TabPage("MMT-2I2O"), tabPageMOD1TI1DO = new TabPage("MMT-1TE"), tabPageMOD1AI = new TabPage("MMT-1AI"), tabPageMOD1AO = new TabPage("MMT-1AO"),
             tabPageMODETH = new TabPage("MMT-ETH"), tabPageTransmisja = new TabPage(), tabPageInfo = new TabPage("Info");
-        private GroupBox groupBox1 = Box(), groupBox3 = Box(), groupBox7 = Box(), groupBox8 = Box(), groupBox16DI = Box(), groupBox6RO = Box(), groupBox16DO = Box(), groupBox16RO = Box(),
-            groupBox6TI = Box(), groupBox8AI2DO = Box(), groupBox8AO = Box(), groupBox8TO = Box(), groupBox4DI = Box(), groupBox4DO = Box(), groupBox6 = Box(), groupBox2 = Box(),
+        private GroupBox groupBox8DI8DOIn = Box(), groupBox8DI8DOOut = Box(), groupBox8DI8ROIn = Box(), groupBox8DI8ROOut = Box(), groupBox16DI = Box(), groupBox6RO = Box(), groupBox16DO = Box(), groupBox16RO = Box(),
+            groupBox6TI = Box(), groupBox8AI2DO = Box(), groupBox8AO = Box(), groupBox8TO = Box(), groupBox4DI = Box(), groupBox4DO = Box(), groupBox2I2OIn = Box(), groupBox2I2OOut = Box(),
             groupBox1AI = Box(), groupBox1AOIn = Box(), groupBox1AOut = Box(), groupBox1TI1DO = Box(), modEthInputGroup = Box(), modEthOutputGroup = Box(), groupBox4 = Box(), groupBox5 = Box();
 
         private void InitializeComponent()
@@ -32,9 +32,9 @@ namespace EVMEMEX.ModulyModbus.Konfigurator
             Text = "Konfigurator Modbus";
             ClientSize = new Size(900, 600);
 
-            // Module pages in the order that OfflineDeviceCombo_SelectedIndexChanged inserts them, then Transmisja and Info.
-            Page(tabPageMOD8DI8DO, groupBox1, groupBox3);
-            Page(tabPageMOD8DI8RO, groupBox7, groupBox8);
+            // Module pages in the order that ShowModuleTab inserts them, then Transmisja and Info.
+            Page(tabPageMOD8DI8DO, groupBox8DI8DOIn, groupBox8DI8DOOut);
+            Page(tabPageMOD8DI8RO, groupBox8DI8ROIn, groupBox8DI8ROOut);
             Page(tabPageMOD16DI, groupBox16DI);
             Page(tabPageMOD16DO, groupBox16DO);
             Page(tabPageMOD6RO, groupBox6RO);
@@ -45,7 +45,7 @@ namespace EVMEMEX.ModulyModbus.Konfigurator
             Page(tabPageMOD8TO, groupBox8TO);
             Page(tabPageMOD4DI, groupBox4DI);
             Page(tabPageMOD4DO, groupBox4DO);
-            Page(tabPageMOD2I2O, groupBox6, groupBox2);
+            Page(tabPageMOD2I2O, groupBox2I2OIn, groupBox2I2OOut);
             Page(tabPageMOD1TI1DO, groupBox1TI1DO);
             Page(tabPageMOD1AI, groupBox1AI);
             Page(tabPageMOD1AO, groupBox1AOIn, groupBox1AOut);
@@ -58,7 +58,7 @@ namespace EVMEMEX.ModulyModbus.Konfigurator
             });
             Page(tabPageInfo, groupBox4, groupBox5);
             groupBox4.Controls.Add(new FlowLayoutPanel { Location = new Point(6, 18), AutoSize = true, FlowDirection = FlowDirection.TopDown, Controls = { LangComboBox, softwareVersion } });
-            groupBox5.Controls.Add(new FlowLayoutPanel { Location = new Point(6, 18), AutoSize = true, FlowDirection = FlowDirection.TopDown, Controls = { button2, linkLabel1, linkLabel2 } });
+            groupBox5.Controls.Add(new FlowLayoutPanel { Location = new Point(6, 18), AutoSize = true, FlowDirection = FlowDirection.TopDown, Controls = { checkFirmwareButton, linkLabel1, linkLabel2 } });
 
             Controls.Add(tabControl1);
             Controls.Add(new FlowLayoutPanel { Dock = DockStyle.Top, AutoSize = true, Controls = { saveButton, connectButton, sendToDevice, connectionButton, currentDeviceCombo } });
@@ -70,8 +70,8 @@ namespace EVMEMEX.ModulyModbus.Konfigurator
             sendToDevice.Click += SendToDevice_Click;
             connectionButton.Click += (sender, e) => PauseModule(!ModbusModule.Paused);
             currentDeviceCombo.SelectedIndexChanged += OfflineDeviceCombo_SelectedIndexChanged;
-            LangComboBox.SelectedIndexChanged += ComboBox1_SelectedIndexChanged;
-            button2.Click += Button2_Click;
+            LangComboBox.SelectedIndexChanged += LangComboBox_SelectedIndexChanged;
+            checkFirmwareButton.Click += CheckFirmwareButton_Click;
             linkLabel1.LinkClicked += LinkLabel1_LinkClicked;
             linkLabel2.LinkClicked += linkLabel2_LinkClicked;
         }

@@ -27,7 +27,7 @@ namespace EVMEMEX.ModulyModbus.Konfigurator
 
         private BackgroundWorker firmwareChecker = new BackgroundWorker();
 
-        private TaskbarNotifier taskbarNotifier1 = new TaskbarNotifier();
+        private TaskbarNotifier taskbarNotifier = new TaskbarNotifier();
 
         private Dictionary<String, Firmware> remoteFirmwares = new Dictionary<string, Firmware>();
         private Dictionary<String, Firmware> localFirmwares = new Dictionary<string, Firmware>();
@@ -57,8 +57,8 @@ namespace EVMEMEX.ModulyModbus.Konfigurator
             firmwareChecker.RunWorkerCompleted += (sender, args) =>
             {
                 // A list or file that could not be downloaded ends the check.
-                if (args.Error != null) taskbarNotifier1.Show("update", _("MSG_ERROR"), 1000, 2000, 1000);
-                button2.Enabled = true;
+                if (args.Error != null) taskbarNotifier.Show("update", _("MSG_ERROR"), 1000, 2000, 1000);
+                checkFirmwareButton.Enabled = true;
             };
             firmwareChecker.WorkerSupportsCancellation = true;
 
@@ -89,10 +89,10 @@ namespace EVMEMEX.ModulyModbus.Konfigurator
 
             //---------------------Modules creation
 
-            MOD8DI8DO.CreateComponentsInputs(groupBox1);
-            MOD8DI8DO.CreateComponentsOutputs(groupBox3);
-            MOD8DI8RO.CreateComponentsInputs(groupBox7);
-            MOD8DI8RO.CreateComponentsOutputs(groupBox8);
+            MOD8DI8DO.CreateComponentsInputs(groupBox8DI8DOIn);
+            MOD8DI8DO.CreateComponentsOutputs(groupBox8DI8DOOut);
+            MOD8DI8RO.CreateComponentsInputs(groupBox8DI8ROIn);
+            MOD8DI8RO.CreateComponentsOutputs(groupBox8DI8ROOut);
             MOD16DI.CreateComponents(groupBox16DI);
             MOD6RO.CreateComponentsOutputs(groupBox6RO);
             MOD16DO.CreateComponentsOutputs(groupBox16DO);
@@ -103,8 +103,8 @@ namespace EVMEMEX.ModulyModbus.Konfigurator
             MOD8TO.CreateComponentsOutputs(groupBox8TO);
             MOD4DI.CreateComponents(groupBox4DI);
             MOD4DO.CreateComponentsOutputs(groupBox4DO);
-            MOD2I2O.CreateComponentsInputs(groupBox6);
-            MOD2I2O.CreateComponentsOutputs(groupBox2);
+            MOD2I2O.CreateComponentsInputs(groupBox2I2OIn);
+            MOD2I2O.CreateComponentsOutputs(groupBox2I2OOut);
             MOD1AI.CreateComponents(groupBox1AI);
             MOD1AO.CreateComponentsInputs(groupBox1AOIn);
             MOD1AO.CreateComponentsOutputs(groupBox1AOut);
@@ -139,14 +139,14 @@ namespace EVMEMEX.ModulyModbus.Konfigurator
             this.CenterToScreen();
             module.backgroundReader.ProgressChanged += new ProgressChangedEventHandler(Update_ProgressChanged);
 
-            module.k = this;
+            module.window = this;
 
             module.CheckDevicePresent();
 
             new SoftwareChecker();
         }
 
-        private void ComboBox1_SelectedIndexChanged(object sender, EventArgs e)
+        private void LangComboBox_SelectedIndexChanged(object sender, EventArgs e)
         {
             switch (LangComboBox.SelectedIndex)
             {
@@ -192,7 +192,7 @@ namespace EVMEMEX.ModulyModbus.Konfigurator
             uploadToolTip.SetToolTip(sendToDevice, _("SEND"));
             downloadToolTip.SetToolTip(connectButton, _("RELOAD"));
             onlineTooltip.SetToolTip(connectionButton, _("ONLINE"));
-            button2.Text = _("CHECK_FIRMWARE");
+            checkFirmwareButton.Text = _("CHECK_FIRMWARE");
             tabPageTransmisja.Text = _("TRANSMISSION");
             ShowUSBStatus();
         }
@@ -340,14 +340,14 @@ namespace EVMEMEX.ModulyModbus.Konfigurator
 
         void Module_OnModbusModuleRead8DI8DO(object sender, MOD8DI8DOData args)
         {
-            ModuleWindow.SetBits(groupBox1, "MOD8DI8DOcbDI", args.Inputs);
-            ModuleWindow.SetBits(groupBox3, "MOD8DI8DOcbDO", args.Outputs);
+            ModuleWindow.SetBits(groupBox8DI8DOIn, "MOD8DI8DOcbDI", args.Inputs);
+            ModuleWindow.SetBits(groupBox8DI8DOOut, "MOD8DI8DOcbDO", args.Outputs);
         }
 
         void module_OnModbusModuleRead8DI8RO(object sender, MOD8DI8ROData args)
         {
-            ModuleWindow.SetBits(groupBox7, "MOD8DI8ROcbDI", args.Inputs);
-            ModuleWindow.SetBits(groupBox8, "MOD8DI8ROcbDO", args.Outputs);
+            ModuleWindow.SetBits(groupBox8DI8ROIn, "MOD8DI8ROcbDI", args.Inputs);
+            ModuleWindow.SetBits(groupBox8DI8ROOut, "MOD8DI8ROcbDO", args.Outputs);
         }
 
         void Module_OnModbusModuleRead16DI(object sender, MOD16DIData args)
@@ -383,8 +383,8 @@ namespace EVMEMEX.ModulyModbus.Konfigurator
 
         void Module_OnModbusModuleRead2I2O(object sender, MOD2I2OData args)
         {
-            ModuleWindow.SetBits(groupBox6, "MOD2I2OcbDI", args.Inputs);
-            ModuleWindow.SetBits(groupBox2, "MOD2I2OcbDO", args.Outputs);
+            ModuleWindow.SetBits(groupBox2I2OIn, "MOD2I2OcbDI", args.Inputs);
+            ModuleWindow.SetBits(groupBox2I2OOut, "MOD2I2OcbDO", args.Outputs);
         }
 
         void Module_OnModbusModuleRead1AI(object sender, MOD1AIData args)
@@ -417,10 +417,10 @@ namespace EVMEMEX.ModulyModbus.Konfigurator
             return (value / 10.0).ToString("0.0");
         }
 
-        void Button2_Click(object sender, EventArgs e)
+        void CheckFirmwareButton_Click(object sender, EventArgs e)
         {
             // The checker enables the button again when it is done.
-            button2.Enabled = false;
+            checkFirmwareButton.Enabled = false;
             firmwareChecker.RunWorkerAsync();
         }
 
@@ -442,17 +442,17 @@ namespace EVMEMEX.ModulyModbus.Konfigurator
                 {
                     if (localFirmwares.ContainsKey(fwr.Key))
                     {
-                        if (fwr.Value.fv > localFirmwares[fwr.Key].fv)
+                        if (fwr.Value.version > localFirmwares[fwr.Key].version)
                         {
                             updatedFirmwares += _(fwr.Key) + ", ";
                             Console.WriteLine("sciagam " + fwr.Key);
-                            WebClient client1 = new WebClient();
-                            client1.DownloadFile(fwr.Value.url, Application.UserAppDataPath + "/Firmware/" + Path.GetFileName(fwr.Value.url));
+                            WebClient client = new WebClient();
+                            client.DownloadFile(fwr.Value.url, Application.UserAppDataPath + "/Firmware/" + Path.GetFileName(fwr.Value.url));
                             XDocument doc = XDocument.Load(Application.UserAppDataPath + "/Firmware/firmwares.xml");
                             IEnumerable<XElement> modules = from el in doc.Descendants("module") where (string)el.Element("type") == fwr.Value.type.ToString() select el;
                             foreach (XElement el in modules)
                             {
-                                el.SetElementValue("version", fwr.Value.fv);
+                                el.SetElementValue("version", fwr.Value.version);
                                 el.SetElementValue("url", "/Firmware/" + Path.GetFileName(fwr.Value.url));
                             }
                             doc.Save(Application.UserAppDataPath + "/Firmware/firmwares.xml");
@@ -484,13 +484,13 @@ namespace EVMEMEX.ModulyModbus.Konfigurator
                     else
                     {
                         Console.WriteLine("dodaje " + fwr.Key);
-                        WebClient client1 = new WebClient();
-                        client1.DownloadFile(fwr.Value.url, Application.UserAppDataPath + "/Firmware/" + Path.GetFileName(fwr.Value.url));
+                        WebClient client = new WebClient();
+                        client.DownloadFile(fwr.Value.url, Application.UserAppDataPath + "/Firmware/" + Path.GetFileName(fwr.Value.url));
                         updatedFirmwares += _(fwr.Key) + ", ";
                         XDocument doc = XDocument.Load(Application.UserAppDataPath + "/Firmware/firmwares.xml");
                         doc.Element("firmwares").Add(new XElement("module",
                            new XElement("type", fwr.Value.type),
-                           new XElement("version", fwr.Value.fv),
+                           new XElement("version", fwr.Value.version),
                            new XElement("url", "/Firmware/" + Path.GetFileName(fwr.Value.url))
                        ));
                         doc.Save(Application.UserAppDataPath + "/Firmware/firmwares.xml");
@@ -504,11 +504,11 @@ namespace EVMEMEX.ModulyModbus.Konfigurator
                 filesDoc.Add(firmwaresEl);
                 foreach (var fwr in remoteFirmwares)
                 {
-                    WebClient client1 = new WebClient();
-                    client1.DownloadFile(fwr.Value.url, Application.UserAppDataPath + "/Firmware/" + Path.GetFileName(fwr.Value.url));
+                    WebClient client = new WebClient();
+                    client.DownloadFile(fwr.Value.url, Application.UserAppDataPath + "/Firmware/" + Path.GetFileName(fwr.Value.url));
                     filesDoc.Element("firmwares").Add(new XElement("module",
                      new XElement("type", fwr.Value.type),
-                     new XElement("version", fwr.Value.fv),
+                     new XElement("version", fwr.Value.version),
                      new XElement("url", "/Firmware/" + Path.GetFileName(fwr.Value.url))
                  ));
                     updatedFirmwares += _(fwr.Key) + ", ";
@@ -520,15 +520,15 @@ namespace EVMEMEX.ModulyModbus.Konfigurator
             }
             if (updatedFirmwares.Length > 0)
             {
-                taskbarNotifier1.Invoke(
-                              (Action)(() => { taskbarNotifier1.Show("update", _("NEW_FIRMWARE_AVAILABLE") + updatedFirmwares.Remove(updatedFirmwares.Length - 2) + ".", 1000, 2000, 1000); }));
+                taskbarNotifier.Invoke(
+                              (Action)(() => { taskbarNotifier.Show("update", _("NEW_FIRMWARE_AVAILABLE") + updatedFirmwares.Remove(updatedFirmwares.Length - 2) + ".", 1000, 2000, 1000); }));
             }
             else
             {
-                taskbarNotifier1.Invoke(
-                              (Action)(() => { taskbarNotifier1.Show("update", _("NO_NEW_FIRMWARE"), 1000, 2000, 1000); }));
+                taskbarNotifier.Invoke(
+                              (Action)(() => { taskbarNotifier.Show("update", _("NO_NEW_FIRMWARE"), 1000, 2000, 1000); }));
             }
-            button2.Invoke((Action)(() => { button2.Enabled = true; }));
+            checkFirmwareButton.Invoke((Action)(() => { checkFirmwareButton.Enabled = true; }));
             LoadLocalFirmwares();
         }
 
@@ -545,14 +545,14 @@ namespace EVMEMEX.ModulyModbus.Konfigurator
                 return;
             }
             Firmware fw = null;
-            string tempValue = "";
+            string elementName = "";
             while (reader.Read())
             {
                 if (reader.NodeType == XmlNodeType.Element)
                 {
-                    tempValue = reader.Name;
+                    elementName = reader.Name;
 
-                    if (tempValue == "module")
+                    if (elementName == "module")
                     {
                         if (fw != null)
                         {
@@ -576,10 +576,10 @@ namespace EVMEMEX.ModulyModbus.Konfigurator
                 {
                     if (reader.HasValue)
                     {
-                        switch (tempValue)
+                        switch (elementName)
                         {
                             case "version":
-                                fw.fv = new Version(reader.Value);
+                                fw.version = new Version(reader.Value);
                                 break;
                             case "type":
                                 try

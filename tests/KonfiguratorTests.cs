@@ -137,10 +137,10 @@ public class KonfiguratorTests : IDisposable
         Run(k =>
         {
             ComboBox languages = F<ComboBox>(k, "LangComboBox");
-            Assert.Equal(5, Enumerable.Range(0, 5).Select(i => { languages.SelectedIndex = i; return Text(k, "USBStatus") + Text(k, "button2") + Text(k, "tabPageTransmisja"); }).Distinct().Count());
+            Assert.Equal(5, Enumerable.Range(0, 5).Select(i => { languages.SelectedIndex = i; return Text(k, "USBStatus") + Text(k, "checkFirmwareButton") + Text(k, "tabPageTransmisja"); }).Distinct().Count());
             languages.SelectedIndex = 2;
         });
-        Run(k => Assert.Equal("Modul-Firmware prüfen", Text(k, "button2")));
+        Run(k => Assert.Equal("Modul-Firmware prüfen", Text(k, "checkFirmwareButton")));
     }
 
     [Fact]
@@ -318,9 +318,9 @@ public class KonfiguratorTests : IDisposable
             {
                 string Check()
                 {
-                    Click(k, "button2");
-                    Until(() => F<Button>(k, "button2").Enabled && !F<BackgroundWorker>(k, "firmwareChecker").IsBusy);
-                    return F<TaskbarNotifier>(k, "taskbarNotifier1").Controls[0].Text;
+                    Click(k, "checkFirmwareButton");
+                    Until(() => F<Button>(k, "checkFirmwareButton").Enabled && !F<BackgroundWorker>(k, "firmwareChecker").IsBusy);
+                    return F<TaskbarNotifier>(k, "taskbarNotifier").Controls[0].Text;
                 }
                 Assert.Equal(Konfigurator._("NEW_FIRMWARE_AVAILABLE") + "MMT_4DI, MMT_6TE.", Check());
                 Assert.Equal(File.ReadAllText(server.Folder + "MMT_6TE.hex"), File.ReadAllText(local + "MMT_6TE.hex"));

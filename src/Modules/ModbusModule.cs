@@ -28,7 +28,7 @@ namespace EVMEMEX.ModulyModbus.Konfigurator.Modules
     {
         public static bool Paused;
         public static ModbusHeader modbusHeader = new ModbusHeader();
-        public Konfigurator k;
+        public Konfigurator window;
         public BackgroundWorker backgroundReader = new BackgroundWorker { WorkerReportsProgress = true };
 
         public event EventHandler OnSpecifiedDeviceArrived, OnSpecifiedDeviceRemoved;
@@ -66,9 +66,9 @@ namespace EVMEMEX.ModulyModbus.Konfigurator.Modules
 
         void BackgroundReader_DoWork(object sender, DoWorkEventArgs e)
         {
-            while (!k.IsHandleCreated) Thread.Sleep(100);
+            while (!window.IsHandleCreated) Thread.Sleep(100);
             bool? present = null;
-            while (!k.IsDisposed)
+            while (!window.IsDisposed)
             {
                 ushort[] header = new ushort[7];
                 if (ReadRegisters(0, header) == ReadState.Error)

@@ -55,7 +55,7 @@ namespace EVMEMEX.ModulyModbus.Konfigurator.OKnieModulu
                 foreach (var c in Find(box, prefix).Zip(values.Cast<object>(), (control, value) => new { control, value }))
                 {
                     if (c.control is LED.LED led) led.Active = (bool)c.value;
-                    else if (c.control is CheckBox box1) box1.Checked = (bool)c.value;
+                    else if (c.control is CheckBox check) check.Checked = (bool)c.value;
                     else if (c.control is NumericUpDown number) number.Value = Math.Min(Convert.ToDecimal(c.value), number.Maximum);
                     else c.control.Text = c.value.ToString();
                 }
